@@ -20,16 +20,16 @@ class Options
     [Option('h', "hidden", Required = false, HelpText = "Hide Solidworks window", Default = "true")]
     public string Hidden { get; set; }
 
-    [Option('q', "quality", Required = false, HelpText = "Raytrace quality", Default = 0)]
+    [Option('q', "quality", Required = false, HelpText = "Raytrace quality", Default = "0")]
     public string quality { get; set; }
 
-    [Option('r', "renderer", Required = false, HelpText = "Renderer: photoview or solidworks", Default = 0)]
+    [Option('r', "renderer", Required = false, HelpText = "Renderer: photoview or solidworks", Default = "0")]
     public string renderer { get; set; }
 
     [Option('w', "width", Required = false, HelpText = "Width", Default = "1024")]
     public string width { get; set; }
 
-    [Option('h', "height", Required = false, HelpText = "Height", Default = "1024")]
+    [Option("height", Required = false, HelpText = "Height", Default = "1024")]
     public string height { get; set; }
 
     [Option("swv", Required = false, HelpText = "Solidworks Version, 30=2022", Default = 30)]

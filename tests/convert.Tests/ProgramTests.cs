@@ -27,5 +27,8 @@ public class ProgramTests
     public void ParsesCommandLine()
     {
         Assert.Contains("Failed to parse command-line arguments.", Run("-t", "out.step"));
+        // without -q and -r, and with -h, the command line reaches the run
+        Assert.DoesNotContain("Failed to parse", Run("-s", "in.sldprt", "-t", "out.step"));
+        Assert.DoesNotContain("Failed to parse", Run("-s", "in.sldprt", "-t", "out.step", "-h", "false"));
     }
 }
