@@ -19,8 +19,9 @@ class Program
     {
         try
         {
-            // Connect to SolidWorks application
-            ISldWorks swApp = Activator.CreateInstance(Type.GetTypeFromProgID("SldWorks.Application")) as ISldWorks;
+            // Connect to SolidWorks application, or to the type SLDWORKS_TYPE names (the stand-in in stubs/)
+            string swType = Environment.GetEnvironmentVariable("SLDWORKS_TYPE");
+            ISldWorks swApp = Activator.CreateInstance(swType != null ? Type.GetType(swType, true) : Type.GetTypeFromProgID("SldWorks.Application." + options.swv)) as ISldWorks;
             if (swApp == null)
             {
                 Console.WriteLine("<<Error::Failed to create SolidWorks Application instance.>>");
