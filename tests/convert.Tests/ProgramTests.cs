@@ -105,8 +105,11 @@ public class ProgramTests : IDisposable
         var servers = new[] { new NamedPipeServerStream(pipe, PipeDirection.In, 2), new NamedPipeServerStream(pipe, PipeDirection.In, 2) };
         Task<string[]> lines = Task.Run(() => Array.ConvertAll(servers, server =>
         {
-            server.WaitForConnection();
-            return new StreamReader(server).ReadLine();
+            using (server)
+            {
+                server.WaitForConnection();
+                return new StreamReader(server).ReadLine();
+            }
         }));
         Assert.DoesNotContain("IPC error", Run("-s", part, "-t", Path.Combine(dir, "part.STEP")));
         Assert.True(lines.Wait(5000));
