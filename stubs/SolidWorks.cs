@@ -21,6 +21,14 @@ namespace SolidWorks.Interop.sldworks
     {
         bool photoView;
 
+        // Instances started and not yet exited, as SolidWorks processes would be
+        public static int Running;
+
+        public SldWorks()
+        {
+            Running++;
+        }
+
         public bool Visible { get; set; }
 
         public object GetOpenDocSpec(string FileName) => new DocumentSpecification { FileName = FileName };
@@ -45,6 +53,7 @@ namespace SolidWorks.Interop.sldworks
 
         public void ExitApp()
         {
+            Running--;
         }
     }
 

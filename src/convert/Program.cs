@@ -17,11 +17,12 @@ class Program
 
     static void Run(Options options)
     {
+        ISldWorks swApp = null;
         try
         {
             // Connect to SolidWorks application, or to the type SLDWORKS_TYPE names (the stand-in in stubs/)
             string swType = Environment.GetEnvironmentVariable("SLDWORKS_TYPE");
-            ISldWorks swApp = Activator.CreateInstance(swType != null ? Type.GetType(swType, true) : Type.GetTypeFromProgID("SldWorks.Application." + options.swv)) as ISldWorks;
+            swApp = Activator.CreateInstance(swType != null ? Type.GetType(swType, true) : Type.GetTypeFromProgID("SldWorks.Application." + options.swv)) as ISldWorks;
             if (swApp == null)
             {
                 Console.WriteLine("<<Error::Failed to create SolidWorks Application instance.>>");
@@ -96,6 +97,7 @@ class Program
             int warnings = -1;
 
             bool saved = false;
+            bool failed = false;
 
             // Create the named pipe client
             using (var pipeStream = new NamedPipeClientStream(".", options.PipeName, PipeDirection.Out))
@@ -158,6 +160,7 @@ class Program
                 if (!b)
                 {
                     Console.WriteLine(string.Format("<<Error::Failed to render '{0}' to '{1}'.>>", options.InputFilePath, options.OutputFilePath));
+                    failed = true;
                 }
                 else
                 {
@@ -171,6 +174,7 @@ class Program
                     if (!swModel.Extension.SaveAs(options.OutputFilePath, (int)swSaveAsVersion_e.swSaveAsCurrentVersion, (int)swSaveAsOptions_e.swSaveAsOptions_Silent, null, ref errors, ref warnings))
                     {
                         Console.WriteLine(string.Format("<<Error::Failed to export '{0}' to '{1}'. Error code: {2}>>", options.InputFilePath, options.OutputFilePath, errors));
+                        failed = true;
                     }
                 }
             }
@@ -180,6 +184,7 @@ class Program
                 if (!swModel.Extension.SaveAs(options.InputFilePath, (int)swSaveAsVersion_e.swSaveAsCurrentVersion, (int)swSaveAsOptions_e.swSaveAsOptions_Silent, null, ref errors, ref warnings))
                 {
                     Console.WriteLine(string.Format("<<Error::Failed to Save '{0}' to '{1}'. Error code: {2}>>", options.InputFilePath, options.InputFilePath, errors));
+                    failed = true;
                 }
             }
 
@@ -245,9 +250,16 @@ class Program
 
                 boolstatus = swPackAndGo.SetDocumentSaveToNames(docsarr); //sets them back into docs
                 status = (int[])swModelDocExt.SavePackAndGo(swPackAndGo);
+
+                // A status other than 0 is a document that was not saved
+                if (Array.Exists(status, s => s != 0))
+                {
+                    Console.WriteLine(string.Format("<<Error::Failed to pack '{0}' to '{1}'.>>", options.InputFilePath, options.OutputFilePath));
+                    failed = true;
+                }
             }
 
-            if (saved)
+            if (saved && !failed)
             {
                 // Create the named pipe client
                 using (var pipeStream = new NamedPipeClientStream(".", options.PipeName, PipeDirection.Out))
@@ -269,13 +281,21 @@ class Program
                 }
             }
 
-            Console.WriteLine("<<Info::Conversion successful. Output file saved to: " + options.OutputFilePath + " >>");
+            if (!failed)
+            {
+                Console.WriteLine("<<Info::Conversion successful. Output file saved to: " + options.OutputFilePath + " >>");
+            }
             swApp.CloseAllDocuments(true);
             swApp.ExitApp();
         }
         catch (Exception ex)
         {
             Console.WriteLine("<<Error::An error occurred: " + ex.Message + ">>");
+            if (swApp != null)
+            {
+                swApp.CloseAllDocuments(true);
+                swApp.ExitApp();
+            }
         }
     }
 

@@ -63,7 +63,9 @@ public class ProgramTests : IDisposable
         Assert.Equal("part", File.ReadAllText(target));
 
         Assert.Contains("Failed to open the input file", Run("-s", Path.Combine(dir, "missing.SLDPRT"), "-t", target));
-        Assert.Matches("Failed to export .* Error code: 1", Run("-s", part, "-t", Path.Combine(dir, "missing", "part.STEP")));
+        output = Run("-s", part, "-t", Path.Combine(dir, "missing", "part.STEP"));
+        Assert.Matches("Failed to export .* Error code: 1", output);
+        Assert.DoesNotContain("Conversion successful", output);
         Assert.Contains("Failed to change configuration", Run("-s", part, "-t", target, "-c", "Other"));
     }
 
@@ -75,6 +77,14 @@ public class ProgramTests : IDisposable
         Assert.Contains("<<Render width=640 | height=480 | quality=2>>", output);
         Assert.Contains("<<Info::Rendered", output);
         Assert.Equal("640x480", File.ReadAllText(target));
+
+        output = Run("-s", part, "-t", Path.Combine(dir, "missing", "part.jpg"), "-r", "photoview");
+        Assert.Contains("Failed to render", output);
+        Assert.DoesNotContain("Conversion successful", output);
+
+        // a failed run still exits SolidWorks
+        Assert.Contains("An error occurred", Run("-s", part, "-t", target, "-r", "photoview", "-w", "wide"));
+        Assert.Equal(0, SolidWorks.Interop.sldworks.SldWorks.Running);
     }
 
     [Fact]
@@ -82,7 +92,9 @@ public class ProgramTests : IDisposable
     {
         string target = Path.Combine(dir, "part.STEP");
         File.SetLastWriteTimeUtc(part, new DateTime(2000, 1, 1));
-        Assert.Contains("Failed to Save", Run("-s", part, "-t", target, "--save"));
+        string output = Run("-s", part, "-t", target, "--save");
+        Assert.Contains("Failed to Save", output);
+        Assert.DoesNotContain("Conversion successful", output);
         Assert.Equal(2000, File.GetLastWriteTimeUtc(part).Year);
 
         Assert.DoesNotContain("Failed to Save", Run("-s", part, "-t", target, "--save", "--write"));
@@ -96,23 +108,43 @@ public class ProgramTests : IDisposable
         string copy = Path.Combine(folder, "part.SLDPRT");
         Assert.Contains("The new path is: " + copy, Run("-s", part, "-t", folder, "--pack"));
         Assert.Equal("part", File.ReadAllText(copy));
+
+        // a file where the folder should be
+        string output = Run("-s", part, "-t", part, "--pack");
+        Assert.Contains("Failed to pack", output);
+        Assert.DoesNotContain("Conversion successful", output);
     }
 
     [Fact]
     public void TellsThePipe()
     {
         // one server instance for each of the program's two connections
-        var servers = new[] { new NamedPipeServerStream(pipe, PipeDirection.In, 2), new NamedPipeServerStream(pipe, PipeDirection.In, 2) };
-        Task<string[]> lines = Task.Run(() => Array.ConvertAll(servers, server =>
+        Task<string[]> Export(string target)
         {
-            using (server)
+            var servers = new[] { new NamedPipeServerStream(pipe, PipeDirection.In, 2), new NamedPipeServerStream(pipe, PipeDirection.In, 2) };
+            Task<string[]> read = Task.Run(() => Array.ConvertAll(servers, server =>
             {
-                server.WaitForConnection();
-                return new StreamReader(server).ReadLine();
-            }
-        }));
-        Assert.DoesNotContain("IPC error", Run("-s", part, "-t", Path.Combine(dir, "part.STEP")));
+                using (server)
+                {
+                    server.WaitForConnection();
+                    return new StreamReader(server).ReadLine();
+                }
+            }));
+            Assert.DoesNotContain("IPC error", Run("-s", part, "-t", target));
+            return read;
+        }
+
+        Task<string[]> lines = Export(Path.Combine(dir, "part.STEP"));
         Assert.True(lines.Wait(5000));
         Assert.Equal(new[] { "<<File::opened>>", "<<File:saved>>" }, lines.Result);
+
+        // a failed export is not told as saved: the second instance is never connected
+        lines = Export(Path.Combine(dir, "missing", "part.STEP"));
+        Assert.False(lines.Wait(1000));
+        using (var client = new NamedPipeClientStream(".", pipe, PipeDirection.Out))
+        {
+            client.Connect(1000);
+        }
+        Assert.True(lines.Wait(5000));
     }
 }
