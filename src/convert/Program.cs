@@ -59,7 +59,7 @@ class Program
                     Console.WriteLine("<<Info::Changed view: " + options.View + ">>");
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 Console.WriteLine("<<Warn::Failed to change view: " + options.View + ">>");
             }
@@ -83,8 +83,7 @@ class Program
             {
                 bool b = swModel.ForceRebuild3(false);
 
-                var swEqnMGR = (IModelDoc2)swModel;
-                var eqnMgr = swEqnMGR.GetEquationMgr();
+                var eqnMgr = swModel.GetEquationMgr();
 
                 if (!b)
                 {
@@ -130,7 +129,7 @@ class Program
                 {
                     // GetRayTraceRenderer may return null the first time it is called,
                     // so the add-in is loaded and the renderer requested again.
-                    int photoView360AddInFlag = swApp.LoadAddIn("PhotoView 360");
+                    swApp.LoadAddIn("PhotoView 360");
                     pv360 = (RayTraceRenderer)swApp.GetRayTraceRenderer(1);
                 }
 
@@ -190,17 +189,15 @@ class Program
 
             if (options.pack)
             {
-                ModelDocExtension swModelDocExt = null;
-                swModelDocExt = (ModelDocExtension)swModel.Extension;
+                ModelDocExtension swModelDocExt = swModel.Extension;
 
-                PackAndGo swPackAndGo = null;
                 bool FlattenToSingleFolder = true;
                 bool IncludeToolboxComponents = true;
                 bool IncludeDrawings = true;
                 bool IncludeSimulationResults = true;
                 bool IncludeSuppressed = true;
 
-                swPackAndGo = (PackAndGo)swModelDocExt.GetPackAndGo();
+                PackAndGo swPackAndGo = (PackAndGo)swModelDocExt.GetPackAndGo();
 
                 // Set component information
                 swPackAndGo.IncludeDrawings = IncludeDrawings;
