@@ -81,11 +81,11 @@ class Program
 
             if (options.rebuild)
             {
-                bool b = swModel.ForceRebuild3(false);
+                bool rebuilt = swModel.ForceRebuild3(false);
 
                 var eqnMgr = swModel.GetEquationMgr();
 
-                if (!b)
+                if (!rebuilt)
                 {
                     Console.WriteLine("<<Error::Rebuilding {0}>>", options.InputFilePath);
                 }
@@ -95,7 +95,7 @@ class Program
             int errors = -1;
             int warnings = -1;
 
-            bool saved = false;
+            bool pipeConnected = false;
             bool failed = false;
 
             // Create the named pipe client
@@ -110,7 +110,7 @@ class Program
                     writer.WriteLine("<<File::opened>>");
                     writer.Flush();
 
-                    saved = true;
+                    pipeConnected = true;
                 }
                 catch (TimeoutException)
                 {
@@ -154,9 +154,9 @@ class Program
                     pv360.InvokeFinalRender();
                 }
                 Console.WriteLine(string.Format("<<Info::Rendering '{0}' to '{1}'>>", options.InputFilePath, options.OutputFilePath));
-                bool b = pv360.RenderToFile(options.OutputFilePath, int.Parse(options.width), int.Parse(options.height));
+                bool rendered = pv360.RenderToFile(options.OutputFilePath, int.Parse(options.width), int.Parse(options.height));
 
-                if (!b)
+                if (!rendered)
                 {
                     Console.WriteLine(string.Format("<<Error::Failed to render '{0}' to '{1}'.>>", options.InputFilePath, options.OutputFilePath));
                     failed = true;
@@ -215,17 +215,17 @@ class Program
                 // Rename references
                 // https://forum.solidworks.com/thread/158898?tstart=0
                 // https://help.solidworks.com/2020/english/api/sldworksapi/Pack_and_Go_Set_New_References_Example_CSharp.htm?id=470b601e9afd42c7b015d0bf485a0a78#Pg1
-                int status1 = swPackAndGo.GetDocumentNamesCount();
-                object paths;
+                int documentCount = swPackAndGo.GetDocumentNamesCount();
+                object documentStatus;
                 object refs;
-                var docsarr = new object[status1 - 1];
+                var docsarr = new object[documentCount - 1];
                 int i = 0;
 
                 // References are referenced to paths, thus this works too for sldprt, slddrw but not sldasm
                 // https://help.solidworks.com/2022/english/api/sldworksapiprogguide/Overview/Layer_Library.htm
                 // https://help.solidworks.com/2022/english/api/sldworksapi/SOLIDWORKS.Interop.sldworks~SOLIDWORKS.Interop.sldworks.IPackAndGo~SetDocumentSaveToNames.html
 
-                boolstatus = swPackAndGo.GetDocumentSaveToNames(out refs, out paths); //gets current paths and refs and returns them as tables
+                boolstatus = swPackAndGo.GetDocumentSaveToNames(out refs, out documentStatus); //gets current paths and refs and returns them as tables
 
                 docsarr = (object[])refs;
                 if (docsarr != null)
@@ -256,7 +256,7 @@ class Program
                 }
             }
 
-            if (saved && !failed)
+            if (pipeConnected && !failed)
             {
                 // Create the named pipe client
                 using (var pipeStream = new NamedPipeClientStream(".", options.PipeName, PipeDirection.Out))
